@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+
+namespace WindowsSms
+{
+    public delegate void FormCallback();
+}

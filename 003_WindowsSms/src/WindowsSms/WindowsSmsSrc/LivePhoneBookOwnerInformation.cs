@@ -1,0 +1,6 @@
+namespace WindowsSms
+{
+    delegate void UpdateStatus();
+
+    
+}
