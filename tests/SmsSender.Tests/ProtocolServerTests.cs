@@ -80,7 +80,7 @@ namespace SmsSender.Tests
             Send(0x8001, Contact("Anna Berg", "Anna", "Berg", "0301234567"));
             Send(0xfffe, Encoding.UTF8.GetBytes("Battery low"));
             Assert.Equal(8192, ReadCommand().Key);
-            Assert.Contains("Battery low", console.ToString());
+            WaitFor(() => console.ToString().Contains("Battery low"));
         }
 
         [Fact]
