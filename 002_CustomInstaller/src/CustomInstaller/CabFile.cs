@@ -23,7 +23,7 @@ namespace CustomInstaller
             // CEAPPMGR only exists on desktop PCs, so this version requires that desktop
             // supercedes Windows Mobile devices.
 
-            string uacElevator = @"""" + FileInInstallFolder("UacElevator.exe", false) + @"""";
+            string uacElevator = FileInInstallFolder("UacElevator.exe", false);
             string ceAppMgrExe = @"""" + CeAppMgrExe + @"""";
             string iniPath = @"""" + IniFilePath + @"""";
 
@@ -90,7 +90,7 @@ namespace CustomInstaller
 
         private static string FileInInstallFolder(string name, bool mobileSubdir)
         {
-            string installFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string installFolder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             if (mobileSubdir)
             {
@@ -111,7 +111,7 @@ namespace CustomInstaller
 
         public Process InstallDotNet()
         {
-            string msiPath = @"""" + FileInInstallFolder("NETCFSetupv35.msi", true) + @"""";
+            string msiPath = FileInInstallFolder("NETCFSetupv35.msi", true);
             const string switches = "/qb";
 
             try
