@@ -116,7 +116,7 @@ namespace SmsSender.Tests
             Answer("Yes");
             Connect(false);
             ProtocolServerTests.WaitFor(() => Get<ListBox>("contactsList").Items.Count == 2);
-            Assert.Equal(1, Application.OpenForms.Count);
+            Assert.Single(Application.OpenForms);
         }
 
         [Fact]

@@ -103,7 +103,7 @@ namespace SmsSender.Tests
             Assert.Equal(new[] { "sent", "3 1 no number" }, replies);
         }
 
-        public void MessageCompleteSuccess()
+        void MessagingCallback.MessageCompleteSuccess()
         {
             lock (replies)
             {
@@ -111,7 +111,7 @@ namespace SmsSender.Tests
             }
         }
 
-        public void MessageCompleteFail(int error_code, int rec_index, string message)
+        void MessagingCallback.MessageCompleteFail(int error_code, int rec_index, string message)
         {
             lock (replies)
             {
