@@ -71,7 +71,7 @@ namespace SmsSender.Tests
         }
 
         [Fact]
-        public void ConnectsListsContactsSendsAndSeesTheHelperGo()
+        public void ConnectsListsContactsSendsSeesTheHelperGoAndConnectsAgain()
         {
             Connect(true);
             ListBox list = Get<ListBox>("contactsList");
@@ -96,6 +96,15 @@ namespace SmsSender.Tests
             Assert.Empty(list.Items);
             Assert.True(Get<Button>("connectButton").Enabled);
             Assert.False(Get<Button>("sendButton").Enabled);
+
+            Get<TextBox>("searchBox").Text = "jo";
+            Assert.Equal("Smith, John", ((Contact)Assert.Single(list.Items)).ListingName);
+            Get<Button>("connectButton").PerformClick();
+            ProtocolServerTests.WaitFor(() => Get<Button>("sendButton").Enabled);
+            Get<TextBox>("toBox").Text = "1";
+            Get<Button>("sendButton").PerformClick();
+            ProtocolServerTests.WaitFor(() => Status() == "Message sent.");
+            Assert.Equal("Smith, John", ((Contact)Assert.Single(list.Items)).ListingName);
         }
 
         [Fact]

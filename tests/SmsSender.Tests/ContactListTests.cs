@@ -18,7 +18,7 @@ namespace SmsSender.Tests
         }
 
         [Fact]
-        public void SearchFiltersByNameLastNameAndNumber()
+        public void SearchFiltersByNameLastNameAndNumberAndKeepsNamesakes()
         {
             ListBox list = new ListBox();
             list.CreateControl();
@@ -27,11 +27,12 @@ namespace SmsSender.Tests
             contacts.Contact(new Contact("Anna Berg", "Anna", "Berg", "030 1234567"));
             contacts.Contact(new Contact("Zoe Adams", "Zoe", "Adams", "+447700900123"));
             contacts.Contact(new Contact("Bob", "Bob", "", "555"));
-            ProtocolServerTests.WaitFor(() => list.Items.Count == 4);
-            Assert.Equal(new[] { "Zoe Adams", "Anna Berg", "Bob", "John Smith" }, Names(list));
+            contacts.Contact(new Contact("John Smith", "John", "Smith", "0171"));
+            ProtocolServerTests.WaitFor(() => list.Items.Count == 5);
+            Assert.Equal(new[] { "Zoe Adams", "Anna Berg", "Bob", "John Smith", "John Smith" }, Names(list));
 
             contacts.SetPrefix("jo");
-            Assert.Equal(new[] { "John Smith" }, Names(list));
+            Assert.Equal(new[] { "John Smith", "John Smith" }, Names(list));
             contacts.SetPrefix("adam");
             Assert.Equal(new[] { "Zoe Adams" }, Names(list));
             contacts.SetPrefix("+4917");
@@ -49,7 +50,7 @@ namespace SmsSender.Tests
             contacts.SetPrefix("xyz");
             Assert.Empty(Names(list));
             contacts.SetPrefix("");
-            Assert.Equal(4, list.Items.Count);
+            Assert.Equal(new[] { "Zoe Adams", "Anna Berg", "Bob", "John Smith", "John Smith" }, Names(list));
         }
 
         private static string[] Names(ListBox list)

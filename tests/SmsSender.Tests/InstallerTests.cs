@@ -3,6 +3,8 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using CustomInstaller;
 using InstallerHelper2;
 using WindowsSms;
@@ -47,6 +49,17 @@ namespace SmsSender.Tests
             string manager = "-f \"" + new ProgramInstaller().CeAppMgrExe + "\"";
             ProtocolServerTests.WaitFor(() => Run("pgrep", manager) == 0);
             Run("pkill", manager);
+        }
+
+        [Fact]
+        public void WaitForTheHelperEndsOnceInstalledEvenWithItsWindowGone()
+        {
+            Control gone = new Control();
+            gone.Dispose();
+            int checks = 0;
+            new WaitCloser(gone, () => Interlocked.Increment(ref checks) > 0, delegate { });
+            Thread.Sleep(500);
+            Assert.Equal(1, checks);
         }
 
         private static int Run(string program, string arguments)

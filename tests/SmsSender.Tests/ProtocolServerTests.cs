@@ -84,6 +84,17 @@ namespace SmsSender.Tests
         }
 
         [Fact]
+        public void RestrictedContactsRequestCarriesTheFilter()
+        {
+            ListBox list = Connect();
+            ReadCommand();
+            ps.RequestContacts(new ContactList(ps, list, list.Items), "Jö");
+            KeyValuePair<int, byte[]> command = ReadCommand();
+            Assert.Equal(8193, command.Key);
+            Assert.Equal(new byte[] { 0, 3 }.Concat(Encoding.UTF8.GetBytes("Jö")), command.Value);
+        }
+
+        [Fact]
         public void SendSmsReachesThePhoneAndItsAnswersTheCallback()
         {
             Connect();

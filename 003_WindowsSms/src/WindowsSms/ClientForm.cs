@@ -105,7 +105,9 @@ namespace WindowsSms
         private void Connected()
         {
             statusLabel.Text = "Connected.";
+            contactsList.Items.Clear();
             contacts = new ContactList(mgr.GetPs(), contactsList, contactsList.Items);
+            contacts.SetPrefix(searchBox.Text);
             contacts.FetchAll();
             sendButton.Enabled = true;
         }

@@ -79,7 +79,7 @@ namespace WindowsSms {
 
                 if (!MatchesPrefix(this_contact) || view_backend.ContainsValue(this_contact)) { return; }
 
-                string listing_name = this_contact.ListingName + this_contact.DisplayName;
+                string listing_name = this_contact.ListingName.ToUpper() + this_contact.DisplayName + this_contact.Telephone;
                 view_backend.Add(listing_name, this_contact);
                 int i = view_backend.IndexOfValue(this_contact);
                 view.Insert(i + viewOffset, this_contact);
@@ -133,11 +133,11 @@ namespace WindowsSms {
             {
                 foreach (Contact c in all)
                 {
-                    if (MatchesPrefix(c))
+                    if (MatchesInternal(c, pfx))
                     {
                         if (!view_backend.ContainsValue(c))
                         {
-                            view_backend.Add(c.ListingName.ToUpper(), c);
+                            view_backend.Add(c.ListingName.ToUpper() + c.DisplayName + c.Telephone, c);
                             int i = view_backend.IndexOfValue(c);
                             view.Insert(i + viewOffset, c);
                         }
@@ -161,8 +161,8 @@ namespace WindowsSms {
                 {
                     if (!view_backend.ContainsValue(c))
                     {
-                        view_backend.Add(c.ListingName.ToUpper(), c);
-                        int i = view_backend.IndexOfKey(c.ListingName.ToUpper());
+                        view_backend.Add(c.ListingName.ToUpper() + c.DisplayName + c.Telephone, c);
+                        int i = view_backend.IndexOfKey(c.ListingName.ToUpper() + c.DisplayName + c.Telephone);
                         view.Insert(i + viewOffset, c);
                     }
                 }

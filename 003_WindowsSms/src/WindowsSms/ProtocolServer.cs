@@ -218,7 +218,11 @@ namespace WindowsSms
 			command.command_id = 8193;
 			byte[] b_restrict = Encoding.UTF8.GetBytes(restrict);
 			int length = b_restrict.Length;
-			Array.Copy(b_restrict, 0, BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)length)), 0, 2);
+			byte[] buffer = new byte[2 + length];
+			Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)length)), buffer, 2);
+			Array.Copy(b_restrict, 0, buffer, 2, length);
+			command.data_length = 2 + length;
+			command.buffer = buffer;
 			lock (response_dispatchers)
 			{
 				EnqueueCommand(command);

@@ -34,9 +34,9 @@ namespace WindowsSms
             {
                 if (waitCondition())
                 {
+                    canceled = true;
                     if (!cSync.IsDisposed)
                     {
-                        canceled = true;
                         cSync.Invoke(cont);
                     }
                 }
