@@ -79,7 +79,7 @@ namespace WindowsSms {
 
                 if (!MatchesPrefix(this_contact) || view_backend.ContainsValue(this_contact)) { return; }
 
-                string listing_name = this_contact.ListingName.ToUpper() + this_contact.DisplayName + this_contact.Telephone;
+                string listing_name = ViewKey(this_contact);
                 view_backend.Add(listing_name, this_contact);
                 int i = view_backend.IndexOfValue(this_contact);
                 view.Insert(i + viewOffset, this_contact);
@@ -137,7 +137,7 @@ namespace WindowsSms {
                     {
                         if (!view_backend.ContainsValue(c))
                         {
-                            view_backend.Add(c.ListingName.ToUpper() + c.DisplayName + c.Telephone, c);
+                            view_backend.Add(ViewKey(c), c);
                             int i = view_backend.IndexOfValue(c);
                             view.Insert(i + viewOffset, c);
                         }
@@ -161,8 +161,8 @@ namespace WindowsSms {
                 {
                     if (!view_backend.ContainsValue(c))
                     {
-                        view_backend.Add(c.ListingName.ToUpper() + c.DisplayName + c.Telephone, c);
-                        int i = view_backend.IndexOfKey(c.ListingName.ToUpper() + c.DisplayName + c.Telephone);
+                        view_backend.Add(ViewKey(c), c);
+                        int i = view_backend.IndexOfKey(ViewKey(c));
                         view.Insert(i + viewOffset, c);
                     }
                 }
@@ -197,6 +197,7 @@ namespace WindowsSms {
         }
 
         private bool MatchesPrefix(Contact test) { return MatchesPrefix(test, pfx); }
+        private static string ViewKey(Contact c) { return c.ListingName.ToUpper() + c.DisplayName + c.Telephone; }
 
         private bool TelephoneMatch(string write, string test)//returns true if the telephone number starts with test
         {
