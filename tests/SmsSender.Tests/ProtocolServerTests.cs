@@ -41,7 +41,7 @@ namespace SmsSender.Tests
         public void HandshakeNeedsTheCookie()
         {
             ps.Start();
-            EndpointParameters ep = ps.GetParmeters();
+            EndpointParameters ep = ps.GetParameters();
             Task<bool> accepted = Task.Run(() => ps.WaitForHandshake());
             using (Socket intruder = Dial(ep, "WRONGCOO"))
             {
@@ -135,7 +135,7 @@ namespace SmsSender.Tests
         {
             ps.Start();
             Task<bool> accepted = Task.Run(() => ps.WaitForHandshake());
-            phone = Dial(ps.GetParmeters(), ps.GetParmeters().Cookie);
+            phone = Dial(ps.GetParameters(), ps.GetParameters().Cookie);
             Assert.True(accepted.Result);
             Read(1);
             new Thread(ps.MainLoop).Start();

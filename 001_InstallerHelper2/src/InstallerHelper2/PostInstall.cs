@@ -56,14 +56,14 @@ namespace InstallerHelper2
 			DialogResult r = MessageBox.Show("Would you like to invoke the Windows Mobile Application Manager, so you can uninstall the helper application on your device?","Question",MessageBoxButtons.YesNo);
 			if (r == DialogResult.Yes)
 			{
-				CustomInstaller.ProgramInstaller arunCEApp = new CustomInstaller.ProgramInstaller();
+				CustomInstaller.ProgramInstaller installer = new CustomInstaller.ProgramInstaller();
 				try
 				{
-					Process mgrProc = Process.Start(arunCEApp.CeAppMgrExe,"");
+					Process mgrProc = Process.Start(installer.CeAppMgrExe,"");
 				}
 				catch (Exception )
 				{
-					throw(new CustomInstaller.CustomInstallException("Could not start application manager at \"" + arunCEApp.CeAppMgrExe + "\"."));
+					throw(new CustomInstaller.CustomInstallException("Could not start application manager at \"" + installer.CeAppMgrExe + "\"."));
 				}
 			}
 		}

@@ -79,7 +79,7 @@ namespace WindowsSms
 
                     p = new ProtocolServer();
                     p.Start();
-                    EndpointParameters parms = p.GetParmeters();
+                    EndpointParameters parms = p.GetParameters();
 
 
                     if (DEBUG || d.StartApp(parms))        //Starts connectors in phone
@@ -136,11 +136,11 @@ namespace WindowsSms
             return d;
         }
 
-        private void Status(int iter, string p)
+        private void Status(int iter, string msg)
         {
             if (IsCurrent(iter))
             {
-                cc.Status(p);
+                cc.Status(msg);
             }
         }
 

@@ -199,12 +199,12 @@ namespace WindowsSms {
         private bool MatchesPrefix(Contact test) { return MatchesPrefix(test, pfx); }
         private static string ViewKey(Contact c) { return c.ListingName.ToUpper() + c.DisplayName + c.Telephone; }
 
-        private bool TelephoneMatch(string write, string test)//returns true if the telephone number starts with test
+        private bool TelephoneMatch(string telephone, string test)//returns true if the telephone number starts with test
         {
             string test_numbers = test.Replace(" ", "").Replace("-", "");
-            string write_numbers = write.Replace(" ", "").Replace("-", "");
+            string telephone_numbers = telephone.Replace(" ", "").Replace("-", "");
 
-            return write_numbers.StartsWith(test_numbers) || (write_numbers.StartsWith("+") && write_numbers.Length > 3 && write_numbers.Substring(3).StartsWith(test_numbers));
+            return telephone_numbers.StartsWith(test_numbers) || (telephone_numbers.StartsWith("+") && telephone_numbers.Length > 3 && telephone_numbers.Substring(3).StartsWith(test_numbers));
         }
     }
 }

@@ -24,8 +24,8 @@ namespace WindowsSms
 
 		static int FIRST_PORT = 8222;
 		static RandomNumberGenerator random = RandomNumberGenerator.Create();
-		static TimeSpan small = new TimeSpan(0, 2, 0);
-		static TimeSpan big = new TimeSpan(0, 5, 0);
+		static TimeSpan pingInterval = new TimeSpan(0, 2, 0);
+		static TimeSpan connectionTimeout = new TimeSpan(0, 5, 0);
 
 		volatile Queue<Command> commandQueue;
 		EventWaitHandle sendevent;
@@ -79,7 +79,7 @@ namespace WindowsSms
 		/// Returns the information a device needs to connect to us.
 		/// </summary>
 		/// <returns></returns>
-		public EndpointParameters GetParmeters()
+		public EndpointParameters GetParameters()
 		{
 			return new EndpointParameters(local.ToString(), port.ToString(), cookie);
 		}
@@ -128,7 +128,7 @@ namespace WindowsSms
 			DateTime lastMessage = DateTime.Now;
 			if (hasClient)
 			{
-				client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 4 * (int)big.TotalMilliseconds);
+				client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 4 * (int)connectionTimeout.TotalMilliseconds);
 				//prevent application from blocking indefinetely on dead connection.
 				try
 				{
@@ -144,7 +144,7 @@ namespace WindowsSms
 						catch (TimeoutException)
 						{
 							TimeSpan d = DateTime.Now - lastMessage;
-							if (d > big) //implies that client pinged. thus we know the connection is still alive.
+							if (d > connectionTimeout) //implies that client pinged. thus we know the connection is still alive.
 								return;
 							else
 								continue;
@@ -163,7 +163,7 @@ namespace WindowsSms
 				}
 			}
 		}
-		#region Responses
+		#region Requests
 		public void SendSms(MessagingCallback mh, string[] tel_nbers, string body)
 		{
 			byte[][] tels = new byte[tel_nbers.Length][];
@@ -183,10 +183,10 @@ namespace WindowsSms
 			pos += 2;
 			for (int i = 0; i < tels.Length; i++)
 			{
-				int telsl = tels[i].Length;
-				buffer[pos++] = (byte)telsl;
-				Array.Copy(tels[i], 0, buffer, pos, telsl);
-				pos += telsl;
+				int tel_length = tels[i].Length;
+				buffer[pos++] = (byte)tel_length;
+				Array.Copy(tels[i], 0, buffer, pos, tel_length);
+				pos += tel_length;
 			}
 			Array.Copy(body_b, 0, buffer, pos, body_b.Length);
 			Command command = new Command();
@@ -317,10 +317,10 @@ namespace WindowsSms
 					}
 					else
 					{
-						if ((DateTime.Now - last) > small)
+						if ((DateTime.Now - last) > pingInterval)
 							DoPing();
 					}
-					sendevent.WaitOne(small);
+					sendevent.WaitOne(pingInterval);
 				}
 			}
 			catch (SocketException)

@@ -20,9 +20,9 @@ namespace WindowsSms
 				mh.MessageCompleteSuccess();
 			else if (rm.data_length >= 2)
 			{
-				int ecode = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rm.buffer, rm.data_offset));
+				int rec_index = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(rm.buffer, rm.data_offset));
 				string s = Encoding.UTF8.GetString(rm.buffer, rm.data_offset+ 2, rm.data_length - 2);
-				mh.MessageCompleteFail(rm.object_id, ecode, s);
+				mh.MessageCompleteFail(rm.object_id, rec_index, s);
 			}
 			else
 				mh.MessageCompleteFail(rm.object_id, 0, "");
