@@ -59,7 +59,7 @@ namespace InstallerHelper2
 				CustomInstaller.ProgramInstaller installer = new CustomInstaller.ProgramInstaller();
 				try
 				{
-					Process mgrProc = Process.Start(installer.CeAppMgrExe,"");
+					Process.Start(installer.CeAppMgrExe,"");
 				}
 				catch (Exception )
 				{

@@ -79,8 +79,7 @@ namespace WindowsSms {
 
                 if (!MatchesPrefix(this_contact) || view_backend.ContainsValue(this_contact)) { return; }
 
-                string listing_name = ViewKey(this_contact);
-                view_backend.Add(listing_name, this_contact);
+                view_backend.Add(ViewKey(this_contact), this_contact);
                 int i = view_backend.IndexOfValue(this_contact);
                 view.Insert(i + viewOffset, this_contact);
 

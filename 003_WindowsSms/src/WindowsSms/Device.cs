@@ -106,8 +106,7 @@ namespace WindowsSms
 						StringBuilder sb = new StringBuilder(255);
 						while (CeRegEnumValue(hKey[0], i++, sb, sz, 0, 0, 0, 0) == ERROR_SUCCESS)
 						{
-							string s = sb.ToString();
-							string numVersion = s;
+							string numVersion = sb.ToString();
 							while ((numVersion.Length > 0) && (!Char.IsDigit(numVersion[0])))
 								numVersion = numVersion.Substring(1);
 							try
@@ -143,8 +142,7 @@ namespace WindowsSms
 			{
 				if (this.HasNetCf())
 				{
-					string s = GetFilePath();
-					uint handle = CeCreateFile(s, GENERIC_READ, FILE_SHARE_READ, 0, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, 0);
+					uint handle = CeCreateFile(GetFilePath(), GENERIC_READ, FILE_SHARE_READ, 0, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, 0);
 					if (handle != INVALID_HANDLE_VALUE)
 					{
 						Device.CeCloseHandle(handle);
@@ -168,8 +166,7 @@ namespace WindowsSms
 		}
 		private string GetFilePath()
 		{
-			string path = Path.Combine(GetInstallationDirectory(), EXECUTABLE_REL_PATH);
-			return path; 
+			return Path.Combine(GetInstallationDirectory(), EXECUTABLE_REL_PATH);
 		}
 		public bool Install()
 		{
@@ -189,9 +186,9 @@ namespace WindowsSms
 			if (this.InitializeCe())
 			{
 				StringBuilder cmd = new StringBuilder();
-				cmd.Append(ep.Host.ToString());
+				cmd.Append(ep.Host);
 				cmd.Append(" ");
-				cmd.Append(ep.Port.ToString());
+				cmd.Append(ep.Port);
 				cmd.Append(" ");
 				cmd.Append(ep.Cookie);
 				return CeCreateProcess(GetFilePath(), cmd.ToString(), 0, 0, false, 0, 0, 0, 0, 0);

@@ -278,7 +278,7 @@ namespace WindowsSms
 					{
 						if (response_dispatchers.Count > 0)
 						{
-							ResponseHandler rh = (ResponseHandler)response_dispatchers.Dequeue();
+							ResponseHandler rh = response_dispatchers.Dequeue();
 							rh.Message(rm);
 						}
 					}
@@ -295,8 +295,7 @@ namespace WindowsSms
 		 */
 		private void SendLoop()
 		{
-			DateTime last;
-			last = DateTime.Now;
+			DateTime last = DateTime.Now;
 			try
 			{
 				while (run)
@@ -305,7 +304,7 @@ namespace WindowsSms
 					lock (sendlock)
 					{
 						if (commandQueue.Count > 0)
-							cmd = (Command)commandQueue.Dequeue();
+							cmd = commandQueue.Dequeue();
 						else
 							cmd = null;
 					}
@@ -404,8 +403,7 @@ namespace WindowsSms
 		{
 			// Getting the ipcs of the multiplexing interfaces
 			// we move thruogh the whole list until we are at a local interface, or we find nothing.
-			string s = Dns.GetHostName();
-			IPHostEntry IpHostEntry = Dns.GetHostEntry(s);
+			IPHostEntry IpHostEntry = Dns.GetHostEntry(Dns.GetHostName());
 			IPAddress result = IPAddress.IPv6Loopback; //just for the sake of initialization
 			foreach (IPAddress addr in IpHostEntry.AddressList)
 			{
